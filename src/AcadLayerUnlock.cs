@@ -80,7 +80,7 @@ namespace Dravidor.AutoCAD
             }
             catch (System.Exception ex)
             {
-                AutoCADUtilities.ShowException(ex);
+                MessageTools.ShowException(ex);
             }
         }
 
@@ -117,7 +117,7 @@ namespace Dravidor.AutoCAD
             }
             catch (System.Exception ex)
             {
-                AutoCADUtilities.ShowException(ex);
+                MessageTools.ShowException(ex);
             }
         }
 
@@ -141,7 +141,7 @@ namespace Dravidor.AutoCAD
                         }
                         catch (System.Exception ex)
                         {
-                            AutoCADUtilities.ShowException(ex);
+                            MessageTools.ShowException(ex);
                         }
                     }
                 }

@@ -99,9 +99,14 @@ namespace Dravidor.AutoCAD
       try
       {
         // Skipped when empty so a default extents does not widen the result toward its stored
-        // corners.
+        // corners; an empty result takes the additional extents as they are, for the same reason.
         if (!additional.IsNull())
-          extents.AddExtents(additional);
+        {
+          if (extents.IsNull())
+            extents = additional;
+          else
+            extents.AddExtents(additional);
+        }
       }
       catch (Exception e)
       {
