@@ -342,11 +342,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// </summary>
         public virtual string FindFile(string fileName, Database database, FindFileHint hint)
         {
-            var name = fileName.Replace('\\', Path.DirectorySeparatorChar);
-            if (File.Exists(name)) return Path.GetFullPath(name);
+            if (File.Exists(fileName)) return Path.GetFullPath(fileName);
             var folders = (Environment.GetEnvironmentVariable("ACAD") ?? string.Empty).Split(';').ToList();
             if (database != null && database.Filename.Length > 0) folders.Insert(0, Path.GetDirectoryName(database.Filename));
-            return folders.Where(f => f.Length > 0).Select(f => Path.Combine(f, name)).Where(File.Exists).Select(Path.GetFullPath).FirstOrDefault();
+            return folders.Where(f => f.Length > 0).Select(f => Path.Combine(f, fileName)).Where(File.Exists).Select(Path.GetFullPath).FirstOrDefault();
         }
 
         sealed class StandInHostServices : HostApplicationServices { }
