@@ -170,7 +170,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    public enum DocumentLockMode { NotLocked = 0, Write = 1, ProtectedAutoWrite = 2, Read = 4, ExclusiveWrite = 8, AutoWrite = 16 }
+    public enum DocumentLockMode { NotLocked = 0, ProtectedAutoWrite = 2 }
 
     public class DocumentLock : IDisposable
     {
@@ -211,8 +211,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return documentLock;
         }
 
-        public DocumentLock LockDocument() => LockDocument(DocumentLockMode.Write, null, null, true);
-
         /// <summary>The mode of the latest lock still held.</summary>
         public DocumentLockMode LockMode() => Locks.Count == 0 ? DocumentLockMode.NotLocked : Locks[Locks.Count - 1].Mode;
 
@@ -248,8 +246,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-
-        public int Count => m_documents.Count;
 
         public Document MdiActiveDocument
         {
@@ -297,7 +293,6 @@ namespace Autodesk.AutoCAD.EditorInput
         readonly Document m_document;
         internal Editor(Document document) { m_document = document; }
 
-        public Document Document => m_document;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) { Console.Write(message); }
@@ -336,7 +331,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public EditorUserInteraction StartUserInteraction(Control modalForm) => new EditorUserInteraction(modalForm.FindForm() ?? modalForm);
     }
 
-    public sealed class EditorUserInteraction : IDisposable
+    public sealed class EditorUserInteraction
     {
         Control m_hidden;
 
@@ -352,7 +347,5 @@ namespace Autodesk.AutoCAD.EditorInput
             m_hidden?.Show();
             m_hidden = null;
         }
-
-        public void Dispose() { End(); }
     }
 }

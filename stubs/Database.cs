@@ -16,10 +16,10 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
     public enum FindFileHint { Default = 0 }
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3 }
-    public enum DxfCode { Text = 1, Real = 40, Int32 = 90, Int64 = 160, Byte = 280, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataControlString = 1002 }
+    public enum FileOpenMode { OpenForReadAndAllShare = 3 }
+    public enum DxfCode { Text = 1, Real = 40, Int32 = 90, Int64 = 160, Byte = 280 }
 
     public struct Handle
     {
@@ -42,7 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator !=(ObjectId a, ObjectId b) => a.Object != b.Object;
         public override bool Equals(object obj) => obj is ObjectId && (ObjectId)obj == this;
         public override int GetHashCode() => Object?.GetHashCode() ?? 0;
-        public override string ToString() => "(" + Handle + ")";
     }
 
     public class ObjectIdCollection : Collection<ObjectId> { }
@@ -58,7 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
         public short TypeCode { get; }
         public object Value { get; }
-        public override string ToString() => "(" + TypeCode + "," + Value + ")";
     }
 
     public class ResultBuffer : DisposableWrapper, IEnumerable
@@ -109,10 +107,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Transaction(TransactionManager manager, Transaction parent) { m_manager = manager; m_parent = parent; IsActive = true; }
         internal bool IsActive { get; private set; }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
 
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
             if (!IsActive) throw new InvalidOperationException("eNoActiveTransactions");
             if (id.IsNull) throw new ArgumentNullException(nameof(id), "eNullObjectId");
@@ -121,7 +118,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var obj = id.Object;
             if (obj.IsErased && !openErased) throw new InvalidOperationException("eWasErased");
             var entity = obj as Entity;
-            if (mode == OpenMode.ForWrite && entity != null && !forceOpenOnLockedLayer && (entity.LayerId.Object as LayerTableRecord)?.IsLocked == true)
+            if (mode == OpenMode.ForWrite && entity != null && (entity.LayerId.Object as LayerTableRecord)?.IsLocked == true)
                 throw new InvalidOperationException("eOnLockedLayer");
             if (obj.IsDisposed) obj.Rewrap();
             if (mode == OpenMode.ForWrite) OpenForWrite(obj);
@@ -175,7 +172,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { Abort(); }
     }
 
-    public sealed class Database : IDisposable
+    public sealed class Database
     {
         readonly Dictionary<long, DBObject> m_objects = new Dictionary<long, DBObject>();
         long m_nextHandle = 1;
@@ -328,7 +325,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return block.ObjectId;
         }
 
-        public void Dispose() { m_objects.Clear(); }
     }
 
     public abstract class HostApplicationServices

@@ -157,7 +157,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         /// <summary>Answers other × this: this applies first, then other.</summary>
         public Matrix3d PreMultiplyBy(Matrix3d other) => other * this;
-        public Matrix3d PostMultiplyBy(Matrix3d other) => this * other;
 
         public Matrix3d Inverse()
         {

@@ -33,20 +33,15 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 0x2000000 }
+    public enum CommandFlags { UsePickSet = 2, Redraw = 4, Session = 0x2000000 }
 
     public enum LispDataType { Text = 5005 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
-        {
-            GroupName = groupName; GlobalName = globalName; Flags = flags;
-        }
-        public string GroupName { get; }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GlobalName = globalName; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     /// <summary>What NETLOAD does: loads an assembly and registers its [CommandMethod] commands.</summary>
@@ -65,7 +60,7 @@ namespace Autodesk.AutoCAD.Runtime
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByAci = 195 }
+    public enum ColorMethod { ByLayer = 192, ByAci = 195 }
 
     public class Color
     {
@@ -79,7 +74,6 @@ namespace Autodesk.AutoCAD.Colors
             return new Color(colorMethod, colorIndex);
         }
 
-        public override string ToString() => ColorMethod == ColorMethod.ByAci ? ColorIndex.ToString() : ColorMethod.ToString();
     }
 }
 
@@ -101,7 +95,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 {
     public abstract class Drawable : Autodesk.AutoCAD.Runtime.DisposableWrapper { }
 
-    public enum TransientDrawingMode { DirectShortTerm = 1, Main = 2, Highlight = 4, DirectTopmost = 5 }
+    public enum TransientDrawingMode { DirectShortTerm = 1 }
 
     /// <summary>Keeps what is shown in which viewports and writes each change to standard output.</summary>
     public class TransientManager

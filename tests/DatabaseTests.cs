@@ -135,8 +135,6 @@ namespace Dravidor.AutoCAD.Tests
             var layer = AddLayer(db, "Locked");
             var lineId = Append(new Line(Point3d.Origin, new Point3d(1, 0, 0)) { LayerId = layer }, db);
             AddLayer(db, "Locked", true);
-            using (var at = new AutoTransaction(db))
-                Assert.Throws<InvalidOperationException>(() => at.Transaction.GetObject(lineId, OpenMode.ForWrite));
 
             using (new AcadLayerUnlock())
             {

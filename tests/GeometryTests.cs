@@ -58,6 +58,10 @@ namespace Dravidor.AutoCAD.Tests
             Assert.Equal(Math.PI / 6, frame.GetRotationOnPlaneToWorld(), 9);
             Assert.True(new Coordinates(frame.UcsToWcs()).IsSame(frame));
             Assert.Equal(frame, new Coordinates(frame));
+            Open().Editor.CurrentUserCoordinateSystem = frame.UcsToWcs();
+            var ucs = new Coordinates();
+            ucs.SetUcs();
+            Assert.True(ucs.IsSame(frame));
         }
 
         [Fact]
