@@ -190,7 +190,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!buildDefaultDrawing) return;
             Tables<LayerTable>().AddRecord(new LayerTableRecord { Name = "0" });
             Tables<RegAppTable>().AddRecord(new RegAppTableRecord { Name = "ACAD" });
-            var model = AddLayout("Model", BlockTableRecord.ModelSpace);
+            AddLayout("Model", BlockTableRecord.ModelSpace);
             var paper = AddLayout("Layout1", BlockTableRecord.PaperSpace);
             paper.AddEntity(new Viewport(1));
             paper.AddEntity(new Viewport(2));
