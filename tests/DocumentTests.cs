@@ -22,12 +22,14 @@ namespace Dravidor.AutoCAD.Tests
             {
                 using (new AcadEasyStopwatch("outer"))
                 using (new AcadEasyStopwatch("inner")) { }
+                using (new AcadEasyStopwatch("again")) { }
             });
             var lines = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal("+ outer", lines[0]);
             Assert.Equal("++ inner", lines[1]);
             Assert.Matches(@"^-- inner \d\d:\d\d:\d\d", lines[2]);
             Assert.Matches(@"^- outer \d\d:\d\d:\d\d", lines[3]);
+            Assert.Equal("+ again", lines[4]);
         }
 
         [Fact]
@@ -94,7 +96,9 @@ namespace Dravidor.AutoCAD.Tests
             Assert.False(data.ContainsKey(second));
             Assert.Null(data.GetData("nothing.dwg"));
 
+            var firstData = data[first];
             data.Finish();
+            Assert.True(firstData.Disposed);
             Assert.Empty(data);
             Open();
             Assert.Empty(data);
@@ -120,12 +124,14 @@ namespace Dravidor.AutoCAD.Tests
             Assert.True(DocumentSwitcher.IsPaperSpace());
             Assert.EndsWith("Command: ", prompt);
 
+            first.Editor.SwitchToModelSpace();
             using (var same = new DocumentSwitcher(first.Name, false, false, DocumentSwitcher.LayoutTab.ModelSpace, null))
             {
                 Assert.True(same.WasAlreadyOpen);
                 Assert.Equal("Model", LayoutManager.Current.CurrentLayout);
             }
             Assert.Equal("Layout1", LayoutManager.Current.CurrentLayout);
+            Assert.False(DocumentSwitcher.IsPaperSpace());
 
             using (var stay = new DocumentSwitcher(other, false, false) { StayInNewDocument = true }) { }
             Assert.True(PathHelperSame(other, Application.DocumentManager.MdiActiveDocument.Name));
