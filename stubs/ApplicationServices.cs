@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             {
                 case 0:
                     var values = DisposableWrapper.FromUnmanagedObject<ResultBuffer>(argument).AsArray();
-                    CommandLine.Run(document, values[0].Value.ToString(), values.Skip(1).Select(v => v.Value.ToString()).ToArray());
+                    CommandLine.Run(values[0].Value.ToString(), values.Skip(1).Select(v => v.Value.ToString()).ToArray());
                     break;
                 case 1:
                     var expression = Marshal.PtrToStringUni(argument);
@@ -81,7 +81,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                         {
                             var text = Regex.Unescape(call.Groups[2].Value);
                             if (call.Groups[1].Value.Equals("PRINC", StringComparison.OrdinalIgnoreCase)) Console.Write(text);
-                            else if (call.Groups[1].Value.Equals("COMMAND", StringComparison.OrdinalIgnoreCase)) CommandLine.Run(document, text, new string[0]);
+                            else if (call.Groups[1].Value.Equals("COMMAND", StringComparison.OrdinalIgnoreCase)) CommandLine.Run(text, new string[0]);
                         }
                     });
                     break;
@@ -132,17 +132,17 @@ namespace Autodesk.AutoCAD.ApplicationServices
             finally { s_running = false; }
         }
 
-        internal static void Execute(Document document, string input)
+        internal static void Execute(string input)
         {
             foreach (var token in input.Split(new[] { ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var text = token;
                 while (text.StartsWith("^C", StringComparison.Ordinal)) { Console.WriteLine("*Cancel*"); text = text.Substring(2); }
-                if (text.Length > 0) Run(document, text, new string[0]);
+                if (text.Length > 0) Run(text, new string[0]);
             }
         }
 
-        internal static void Run(Document document, string typed, string[] arguments)
+        internal static void Run(string typed, string[] arguments)
         {
             var name = typed.TrimStart('_', '.', '\'', '-');
             Console.WriteLine("Command: " + string.Join(" ", new[] { typed }.Concat(arguments)));
@@ -217,7 +217,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Runs the text as typed on the command line once the current command has ended.</summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
-            CommandLine.Post(() => CommandLine.Execute(this, command));
+            CommandLine.Post(() => CommandLine.Execute(command));
         }
 
         public void CloseAndDiscard() { Core.Application.DocumentManager.Close(this); }

@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.Runtime
         public void Dispose()
         {
             if (m_handle.IsAllocated) m_handle.Free();
-            GC.SuppressFinalize(this);
         }
 
         internal static T FromUnmanagedObject<T>(IntPtr pointer) where T : class => (T)GCHandle.FromIntPtr(pointer).Target;
@@ -97,23 +96,23 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public enum TransientDrawingMode { DirectShortTerm = 1 }
 
-    /// <summary>Keeps what is shown in which viewports and writes each change to standard output.</summary>
+    /// <summary>Keeps what is shown and writes each change, with its viewports, to standard output.</summary>
     public class TransientManager
     {
-        readonly Dictionary<Drawable, int[]> m_shown = new Dictionary<Drawable, int[]>();
+        readonly HashSet<Drawable> m_shown = new HashSet<Drawable>();
 
         public static TransientManager CurrentTransientManager { get; } = new TransientManager();
 
         public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
         {
-            if (drawable == null || m_shown.ContainsKey(drawable)) return false;
+            if (drawable == null || !m_shown.Add(drawable)) return false;
             Show("shown", drawable, viewportNumbers);
             return true;
         }
 
         public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers)
         {
-            if (m_shown.ContainsKey(drawable)) Show("updated", drawable, viewportNumbers);
+            if (m_shown.Contains(drawable)) Show("updated", drawable, viewportNumbers);
         }
 
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers)
@@ -125,7 +124,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
         void Show(string what, Drawable drawable, IntegerCollection viewportNumbers)
         {
-            m_shown[drawable] = viewportNumbers.ToArray();
             var where = viewportNumbers.Count == 0 ? "model space" : "viewports " + string.Join(",", viewportNumbers);
             Console.WriteLine("[transient] " + what + " " + drawable + " in " + where);
         }
