@@ -85,9 +85,12 @@ namespace Dravidor.AutoCAD
       catch (Exception e)
       {
         // Some block references cannot report geometric extents; their insertion point is used
-        // instead so they still count.
+        // instead so they still count. An empty result takes that point as it is, so the empty
+        // marker's stored corners do not widen it.
         var bref = entity as BlockReference;
-        if (bref != null)
+        if (bref != null && extents.IsNull())
+          extents = new Extents3d(bref.Position, bref.Position);
+        else if (bref != null)
           extents.AddPoint(bref.Position);
         else
           MessageTools.ShowException(e, null);

@@ -228,6 +228,13 @@ namespace Dravidor.AutoCAD.Tests
             Assert.Contains("eInvalidExtents", output);
             var empty = new BlockReference(new Point3d(9, 9, 9), ObjectId.Null);
             Assert.Equal(new Point3d(9, 9, 9), box.AddIfNotNull(empty).MaxPoint);
+            var point = new Extents3d(new Point3d(9, 9, 9), new Point3d(9, 9, 9));
+            Assert.Equal(point, Extents3dExtensions.NULL.AddIfNotNull(empty));
+            var line = Append(new Line(new Point3d(10, 10, 10), new Point3d(12, 12, 12)));
+            var reference = Append(new BlockReference(new Point3d(9, 9, 9), ObjectId.Null));
+            var both = new Extents3d(new Point3d(9, 9, 9), new Point3d(12, 12, 12));
+            Assert.Equal(both, new ObjectIdCollection { reference, line }.CalcExtents());
+            Assert.Equal(both, new ObjectIdCollection { line, reference }.CalcExtents());
 
             var moved = box.SmartTransformBy(Matrix3d.Displacement(new Vector3d(10, 0, 0)));
             Assert.Equal(new Point3d(11, 2, 3), moved.MinPoint);
