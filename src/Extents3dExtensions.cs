@@ -88,12 +88,12 @@ namespace Dravidor.AutoCAD
         // instead so they still count. An empty result takes that point as it is, so the empty
         // marker's stored corners do not widen it.
         var bref = entity as BlockReference;
-        if (bref != null && extents.IsNull())
-          extents = new Extents3d(bref.Position, bref.Position);
-        else if (bref != null)
-          extents.AddPoint(bref.Position);
-        else
+        if (bref == null)
           MessageTools.ShowException(e, null);
+        else if (extents.IsNull())
+          extents = new Extents3d(bref.Position, bref.Position);
+        else
+          extents.AddPoint(bref.Position);
       }
     }
 
