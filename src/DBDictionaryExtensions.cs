@@ -222,11 +222,13 @@ namespace Dravidor.AutoCAD
                 if (xrecord != null)
                 {
                     ResultBuffer resultBuffer = xrecord.Data;
-
-                    foreach (TypedValue typedValue in resultBuffer)
+                    if (resultBuffer != null)
                     {
-                        if (typedValue.TypeCode == (int)DxfCode.Real)
-                            return (double)typedValue.Value;
+                        foreach (TypedValue typedValue in resultBuffer)
+                        {
+                            if (typedValue.TypeCode == (int)DxfCode.Real)
+                                return (double)typedValue.Value;
+                        }
                     }
                 }
             }
@@ -276,11 +278,13 @@ namespace Dravidor.AutoCAD
                 if (xrecord != null)
                 {
                     ResultBuffer resultBuffer = xrecord.Data;
-
-                    foreach (TypedValue typedValue in resultBuffer)
+                    if (resultBuffer != null)
                     {
-                        if (typedValue.TypeCode == (int)DxfCode.Int32)
-                            return (int)typedValue.Value;
+                        foreach (TypedValue typedValue in resultBuffer)
+                        {
+                            if (typedValue.TypeCode == (int)DxfCode.Int32)
+                                return (int)typedValue.Value;
+                        }
                     }
                 }
             }
@@ -324,13 +328,15 @@ namespace Dravidor.AutoCAD
                 if (xrecord != null)
                 {
                     ResultBuffer resultBuffer = xrecord.Data;
-
-                    foreach (TypedValue typedValue in resultBuffer)
+                    if (resultBuffer != null)
                     {
-                        // Convert is used instead of an unboxing cast, so any boxed integer type
-                        // converts.
-                        if (typedValue.TypeCode == (int)DxfCode.Int64)
-                            return Convert.ToInt64(typedValue.Value);
+                        foreach (TypedValue typedValue in resultBuffer)
+                        {
+                            // Convert is used instead of an unboxing cast, so any boxed integer type
+                            // converts.
+                            if (typedValue.TypeCode == (int)DxfCode.Int64)
+                                return Convert.ToInt64(typedValue.Value);
+                        }
                     }
                 }
             }
@@ -374,12 +380,14 @@ namespace Dravidor.AutoCAD
                 if (xrecord != null)
                 {
                     ResultBuffer resultBuffer = xrecord.Data;
-
-                    foreach (TypedValue typedValue in resultBuffer)
+                    if (resultBuffer != null)
                     {
-                        // Convert throws OverflowException for values outside 0 to 255.
-                        if (typedValue.TypeCode == (int)DxfCode.Byte)
-                            return Convert.ToByte(typedValue.Value);
+                        foreach (TypedValue typedValue in resultBuffer)
+                        {
+                            // Convert throws OverflowException for values outside 0 to 255.
+                            if (typedValue.TypeCode == (int)DxfCode.Byte)
+                                return Convert.ToByte(typedValue.Value);
+                        }
                     }
                 }
             }

@@ -190,6 +190,11 @@ namespace Dravidor.AutoCAD.Tests
                 Assert.Equal(string.Empty, data.ReadStringValue(tr, "Missing"));
                 Assert.Null(data.ReadNullableDoubleValue(tr, "Missing"));
                 Assert.Equal(0, data.ReadIntValue(tr, "Name"));
+                data.ReadOrCreateXrecord(tr, "Empty");
+                Assert.Null(data.ReadNullableDoubleValue(tr, "Empty"));
+                Assert.Null(data.ReadNullableIntValue(tr, "Empty"));
+                Assert.Null(data.ReadNullableLongValue(tr, "Empty"));
+                Assert.Null(data.ReadNullableBoolValue(tr, "Empty"));
 
                 Assert.True(host.RemoveFromExtensionDictionary(tr, "Settings"));
                 Assert.False(host.RemoveFromExtensionDictionary(tr, "Settings"));
