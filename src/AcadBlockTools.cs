@@ -69,14 +69,16 @@ namespace Dravidor.AutoCAD
                     {
                         // A side database with no default drawing and no document, used only as
                         // the source for Insert.
-                        Database sourceDb = new Database(false, true);
-                        sourceDb.ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, null);
-                        // Derived the same way as in FindBlock, so a later lookup finds the
-                        // inserted block.
-                        string blockName = Path.GetFileNameWithoutExtension(blockPath);
-                        // true would overwrite the block in the current drawing, but this would overwrite any changes
-                        // the user may have made
-                        blockId = destinationDb.Insert(blockName, sourceDb, false);
+                        using (Database sourceDb = new Database(false, true))
+                        {
+                            sourceDb.ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, null);
+                            // Derived the same way as in FindBlock, so a later lookup finds the
+                            // inserted block.
+                            string blockName = Path.GetFileNameWithoutExtension(blockPath);
+                            // true would overwrite the block in the current drawing, but this would overwrite any changes
+                            // the user may have made
+                            blockId = destinationDb.Insert(blockName, sourceDb, false);
+                        }
                     }
                 }
 

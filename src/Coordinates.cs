@@ -423,6 +423,7 @@ namespace Dravidor.AutoCAD
         {
             var plane = new Plane(Origin, ZAxis);
             var matrix = Matrix3d.PlaneToWorld(plane);
+            plane.Dispose();
             var coords = matrix.CoordinateSystem3d;
 
             // The angle of this X measured about Z from the X axis AutoCAD picks for a plane with

@@ -42,13 +42,14 @@ namespace Dravidor.AutoCAD
                 Application.SetSystemVariable(FILEDIA, 0);
 
                 //Unload CUI file
-                var resultBuffer = new ResultBuffer();
-
-                resultBuffer.Add(new TypedValue((int)LispDataType.Text, CUIUNLOAD));
-                resultBuffer.Add(new TypedValue((int)LispDataType.Text, menuGroupName));
-                // The menu group is unloaded once before any file is reloaded, so the load below
-                // does not clash with a group already present.
-                ArxAPI.acedCmd(resultBuffer);
+                using (var resultBuffer = new ResultBuffer())
+                {
+                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, CUIUNLOAD));
+                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, menuGroupName));
+                    // The menu group is unloaded once before any file is reloaded, so the load below
+                    // does not clash with a group already present.
+                    ArxAPI.acedCmd(resultBuffer);
+                }
 
                 foreach (string cuiFileName in cuiFileNames)
                 {
@@ -75,11 +76,12 @@ namespace Dravidor.AutoCAD
                         string fileNameInterper = "\"" + cuiFileName + "\"";
 
                         //Load CUI file
-                        resultBuffer = new ResultBuffer();
-
-                        resultBuffer.Add(new TypedValue((int)LispDataType.Text, CUILOAD));
-                        resultBuffer.Add(new TypedValue((int)LispDataType.Text, fileNameInterper));
-                        ArxAPI.acedCmd(resultBuffer);
+                        using (var resultBuffer = new ResultBuffer())
+                        {
+                            resultBuffer.Add(new TypedValue((int)LispDataType.Text, CUILOAD));
+                            resultBuffer.Add(new TypedValue((int)LispDataType.Text, fileNameInterper));
+                            ArxAPI.acedCmd(resultBuffer);
+                        }
                     }
                 }
             }

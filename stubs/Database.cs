@@ -172,7 +172,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { Abort(); }
     }
 
-    public sealed class Database
+    public sealed class Database : DisposableWrapper
     {
         readonly Dictionary<long, DBObject> m_objects = new Dictionary<long, DBObject>();
         long m_nextHandle = 1;
