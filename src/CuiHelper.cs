@@ -73,13 +73,13 @@ namespace Dravidor.AutoCAD
 
                         // The path is quoted so names containing spaces reach the command as one
                         // argument.
-                        string fileNameInterper = "\"" + cuiFileName + "\"";
+                        string quotedFileName = "\"" + cuiFileName + "\"";
 
                         //Load CUI file
                         using (var resultBuffer = new ResultBuffer())
                         {
                             resultBuffer.Add(new TypedValue((int)LispDataType.Text, CUILOAD));
-                            resultBuffer.Add(new TypedValue((int)LispDataType.Text, fileNameInterper));
+                            resultBuffer.Add(new TypedValue((int)LispDataType.Text, quotedFileName));
                             ArxAPI.acedCmd(resultBuffer);
                         }
                     }

@@ -156,8 +156,8 @@ namespace Dravidor.AutoCAD
         {
             if (dictionary.Contains(name))
             {
-                ObjectId dictionaryId = dictionary.GetAt(name);
-                Xrecord xrecord = tr.GetObject(dictionaryId, OpenMode.ForRead) as Xrecord;
+                ObjectId entryId = dictionary.GetAt(name);
+                Xrecord xrecord = tr.GetObject(entryId, OpenMode.ForRead) as Xrecord;
 
                 if (xrecord != null)
                 {
@@ -216,8 +216,8 @@ namespace Dravidor.AutoCAD
         {
             if (dictionary.Contains(name))
             {
-                ObjectId dictionaryId = dictionary.GetAt(name);
-                Xrecord xrecord = tr.GetObject(dictionaryId, OpenMode.ForRead) as Xrecord;
+                ObjectId entryId = dictionary.GetAt(name);
+                Xrecord xrecord = tr.GetObject(entryId, OpenMode.ForRead) as Xrecord;
 
                 if (xrecord != null)
                 {
@@ -272,8 +272,8 @@ namespace Dravidor.AutoCAD
         {
             if (dictionary.Contains(name))
             {
-                ObjectId dictionaryId = dictionary.GetAt(name);
-                Xrecord xrecord = tr.GetObject(dictionaryId, OpenMode.ForRead) as Xrecord;
+                ObjectId entryId = dictionary.GetAt(name);
+                Xrecord xrecord = tr.GetObject(entryId, OpenMode.ForRead) as Xrecord;
 
                 if (xrecord != null)
                 {
@@ -322,8 +322,8 @@ namespace Dravidor.AutoCAD
         {
             if (dictionary.Contains(name))
             {
-                ObjectId dictionaryId = dictionary.GetAt(name);
-                Xrecord xrecord = tr.GetObject(dictionaryId, OpenMode.ForRead) as Xrecord;
+                ObjectId entryId = dictionary.GetAt(name);
+                Xrecord xrecord = tr.GetObject(entryId, OpenMode.ForRead) as Xrecord;
 
                 if (xrecord != null)
                 {
@@ -374,8 +374,8 @@ namespace Dravidor.AutoCAD
         {
             if (dictionary.Contains(name))
             {
-                ObjectId dictionaryId = dictionary.GetAt(name);
-                Xrecord xrecord = tr.GetObject(dictionaryId, OpenMode.ForRead) as Xrecord;
+                ObjectId entryId = dictionary.GetAt(name);
+                Xrecord xrecord = tr.GetObject(entryId, OpenMode.ForRead) as Xrecord;
 
                 if (xrecord != null)
                 {

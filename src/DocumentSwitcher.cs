@@ -176,7 +176,7 @@ namespace Dravidor.AutoCAD
         )
         {
             var documentManager = AcApp.DocumentManager;
-            var isCurrent = documentManager.MdiActiveDocument;
+            var currentDocument = documentManager.MdiActiveDocument;
 
             // Open a document, which can either be the active one, or a different one to switch to
             var document = FindExistingDocument(fileName);
@@ -184,7 +184,7 @@ namespace Dravidor.AutoCAD
             if (document != null)
             {
                 // Switch to an existing document
-                if (document != isCurrent) documentManager.MdiActiveDocument = document;
+                if (document != currentDocument) documentManager.MdiActiveDocument = document;
                 isDocumentAlreadyOpen = true;
             }
             else
@@ -329,10 +329,10 @@ namespace Dravidor.AutoCAD
                 // returned.
                 using ( var tr = new AutoTransaction(database) )
                 {
-                    var lyt = tr.Transaction;
-                    var table = (Autodesk.AutoCAD.DatabaseServices.BlockTable)lyt.GetObject(tr.Database.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                    var record = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)lyt.GetObject(table[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                    var layout = (Autodesk.AutoCAD.DatabaseServices.Layout)lyt.GetObject(record.LayoutId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                    var transaction = tr.Transaction;
+                    var table = (Autodesk.AutoCAD.DatabaseServices.BlockTable)transaction.GetObject(tr.Database.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                    var record = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)transaction.GetObject(table[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                    var layout = (Autodesk.AutoCAD.DatabaseServices.Layout)transaction.GetObject(record.LayoutId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
                     return layout.LayoutName;
                 }
             }

@@ -45,14 +45,14 @@ namespace Dravidor.AutoCAD
             return new Point3d(point.X, point.Y, point.Z);
         }
 
-        public static BizVector3D AsVector3D(this Vector3d point)
+        public static BizVector3D AsVector3D(this Vector3d vector)
         {
-            return new BizVector3D(point.X, point.Y, point.Z);
+            return new BizVector3D(vector.X, vector.Y, vector.Z);
         }
 
-        public static Vector3d AsVector3d(this BizVector3D point)
+        public static Vector3d AsVector3d(this BizVector3D vector)
         {
-            return new Vector3d(point.X, point.Y, point.Z);
+            return new Vector3d(vector.X, vector.Y, vector.Z);
         }
 
         public static BizCoordinates3D AsCoordinates3D(this Coordinates coords)

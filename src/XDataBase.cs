@@ -71,7 +71,7 @@ namespace Dravidor.AutoCAD
         /// </summary>
         public static ResultBuffer UpdatePacket(ResultBuffer xdata, string appName, string packetName, List<TypedValue> packet)
         {
-            bool flag = false;
+            bool appFound = false;
             List<TypedValue> values = new List<TypedValue>();
             if (xdata != null) {
                 List<TypedValue> xd = xdata.ToList();
@@ -84,14 +84,14 @@ namespace Dravidor.AutoCAD
                         values.Add(v);
                         if (v.TypeCode == 1001 && v.Value.ToString() == appName)
                         {
-                            flag = true;
+                            appFound = true;
                             if (packet != null)
                                 foreach (TypedValue o in packet) values.Add(o);
                         }
                     }
                 }
             }
-            if (!flag)
+            if (!appFound)
             {
                 if (packet != null) {
                     values.Add(new TypedValue(1001, appName));
