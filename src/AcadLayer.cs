@@ -29,14 +29,12 @@ namespace Dravidor.AutoCAD
 
                     LayerTable acLyrTbl = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
 
-                    string sLayerName = layerName;
-
                     // Checked first because LayerTable.Add rejects a name already in the table.
-                    if (acLyrTbl.Has(sLayerName) == false)
+                    if (acLyrTbl.Has(layerName) == false)
                     {
                         layerTableRecord = new LayerTableRecord();
 
-                        layerTableRecord.Name = sLayerName;
+                        layerTableRecord.Name = layerName;
 
                         // Upgrade the Layer table for write
                         acLyrTbl.UpgradeOpen();

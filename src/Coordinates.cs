@@ -308,8 +308,7 @@ namespace Dravidor.AutoCAD
         /// </summary>
         public int[] ClosestAxis(Coordinates coords)
         {
-            var axis = new int[] { coords.ChooseClosestAxis(XAxis), coords.ChooseClosestAxis(YAxis), coords.ChooseClosestAxis(ZAxis) };
-            return axis;
+            return new int[] { coords.ChooseClosestAxis(XAxis), coords.ChooseClosestAxis(YAxis), coords.ChooseClosestAxis(ZAxis) };
         }
 
         public int ChooseClosestAxis(Vector3d vector)

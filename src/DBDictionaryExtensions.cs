@@ -367,7 +367,7 @@ namespace Dravidor.AutoCAD
             if (value.HasValue)
                 return value.Value;
             else
-                return (byte)0;
+                return 0;
         }
 
         public static Byte? ReadNullableByteValue(this DBDictionary dictionary, Transaction tr, string name)

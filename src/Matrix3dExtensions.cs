@@ -43,8 +43,7 @@ namespace Dravidor.AutoCAD
       matrix[1] = yAxis.X;    matrix[5] = yAxis.Y;    matrix[9]  = yAxis.Z;
       matrix[2] = normal.X;   matrix[6] = normal.Y;   matrix[10] = normal.Z;
       
-      var xform2 = new Matrix3d(matrix);
-      return xform2;
+      return new Matrix3d(matrix);
     }
 
     public static double[] GetAxisLengths(this Matrix3d xform)
@@ -52,8 +51,7 @@ namespace Dravidor.AutoCAD
       CoordinateSystem3d cs = xform.CoordinateSystem3d;
       // Lengths of the column vectors give per-axis scale, e.g. a uniform scale of 2 gives
       // {2,2,2}.
-      var res = new double[] { cs.Xaxis.Length, cs.Yaxis.Length, cs.Zaxis.Length };
-      return res;
+      return new double[] { cs.Xaxis.Length, cs.Yaxis.Length, cs.Zaxis.Length };
     }
   }
 }

@@ -120,8 +120,7 @@ namespace Dravidor.AutoCAD
     public static Point2d MidPoint(this Point2d pt1, Point2d pt2)
     {
       // Equivalent to averaging coordinates, e.g. (0,0) and (4,2) give (2,1).
-      Point2d midPoint = pt1 + (pt2 - pt1)/2;
-      return midPoint;
+      return pt1 + (pt2 - pt1)/2;
     }
 
     public static Point3d AsPoint3d(this Point2d point)

@@ -179,7 +179,7 @@ namespace Dravidor.AutoCAD
         /// </summary>
         public static uint ToUint(string id)
         {
-            if (string.IsNullOrEmpty(id)) return (uint)0;
+            if (string.IsNullOrEmpty(id)) return 0;
             int i = 0;
             uint uid;
             for (int count = id.Length; i < count; i++)
