@@ -55,7 +55,7 @@ namespace Dravidor.AutoCAD
 
   public static class ObjectIdCollectionExtensions
   {
-    #region Workset
+    #region Methods
     public static ObjectId[] ToArray(this ObjectIdCollection objectIds)
     {
       // A null collection yields an empty array rather than throwing.
